@@ -1,4 +1,4 @@
-using CommunityToolkit.WinUI.Notifications;
+using Microsoft.Toolkit.Uwp.Notifications;
 using DrataZa.data.config;
 using System;
 using System.Collections.Generic;
