@@ -78,12 +78,13 @@ namespace DrataZa
 
 
 
+            // Must run before the first touch of PageHandler, whose pages read ConfigFileVariables
+            // values as they are built.
+            ConfigManager.InitializeConfig();
+
             // The listener thread is already running, so a signal that arrives before this
             // assignment finds mainREF null and is dropped.
             PageHandler.mainREF = this;
-
-            // Must run before any ConfigFileVariables value is read below.
-            ConfigManager.InitializeConfig();
             VersionTextBlock.Text = ConfigFileVariables.launchPadVersion;
 
             setLauncherTheme();
