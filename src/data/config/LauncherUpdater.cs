@@ -14,6 +14,7 @@ namespace DrataZa.data.config
         public static String discord = "https://discord.gg/INVITE_CODE";
         public static String website = "https://vexgate.example";
         public static String wowStatusUrl = "http://wowstatus.vexgate.example/status.php";
+        public static String wowClientUrl = "http://wowclient.vexgate.example/Wrath-of-Vexgate/";
         public static String swgStatusAddress = "swgstatus.vexgate.example";
         public static int swgStatusPort = 44455;
 

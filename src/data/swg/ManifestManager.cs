@@ -1,5 +1,6 @@
 using DrataZa.appdata;
 using DrataZa.data.config;
+using DrataZa.data.wotlk;
 using Newtonsoft.Json;
 using System.Diagnostics;
 using System.IO;
@@ -137,7 +138,7 @@ namespace DrataZa.data.swg
         }
 
 
-        private static DownloadItem CloneProgress(DownloadItem item) => new DownloadItem
+        internal static DownloadItem CloneProgress(DownloadItem item) => new DownloadItem
         {
             FileName = item.FileName,
             FileSize = item.FileSize,
@@ -149,12 +150,13 @@ namespace DrataZa.data.swg
         // =========================
         // Manifest & Downloads
         // =========================
-        static async Task<ManifestData?> DownloadManifest(string? manifestFile = null)
+        internal static async Task<ManifestData?> DownloadManifest(string? manifestFile = null, string? baseUrl = null)
         {
             manifestFile ??= ManifestFile;
+            baseUrl ??= BaseUrl;
             try
             {
-                string response = await http.GetStringAsync(BaseUrl + manifestFile).ConfigureAwait(false);
+                string response = await http.GetStringAsync(baseUrl + manifestFile).ConfigureAwait(false);
                 return JsonConvert.DeserializeObject<ManifestData>(response);
             }
             catch (Exception ex)
@@ -166,7 +168,7 @@ namespace DrataZa.data.swg
 
         // For the progress dialog: throttled progress & named "Downloading: x"
         // Leaves "Checking: x" behavior intact in callers for already-up-to-date files.
-        private static async Task DownloadFileWithProgress(
+        internal static async Task DownloadFileWithProgress(
            string url, string destination, long totalSize,
            IProgress<DownloadItem>? progress, DownloadItem boundItem)
         {
@@ -217,7 +219,7 @@ namespace DrataZa.data.swg
         // =========================
         // Hash Validation (MD5)
         // =========================
-        private static bool VerifyFileHash(string filePath, string? expectedHash)
+        internal static bool VerifyFileHash(string filePath, string? expectedHash)
         {
             if (string.IsNullOrWhiteSpace(expectedHash)) return true;
             using var md5 = MD5.Create();
