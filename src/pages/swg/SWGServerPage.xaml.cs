@@ -14,6 +14,7 @@ using Microsoft.Web.WebView2.Core;
 using DrataZa.appdata;
 using DrataZa.data.config;
 using DrataZa.data.swg;
+using DownloadItem = DrataZa.data.wotlk.DownloadItem;
 
 
 namespace DrataZa.pages.swg
