@@ -25,7 +25,7 @@ namespace DrataZa.pages.wotlk
                         PropertyNameCaseInsensitive = true // handles status, statusWoW, etc.
                     };
 
-                    var data = JsonSerializer.Deserialize<WoWStatus>(response);
+                    var data = JsonSerializer.Deserialize<WoWStatus>(response, options);
                     // Deserialize returns null for a JSON null body, which gives ("unknown", 0).
                     if (data != null)
                     {

@@ -353,8 +353,6 @@ namespace DrataZa.pages.wotlk
             await ManifestManager.RunPatchUpdate(patchProgress, DownloadHandler.WOWItemREF);
             {
                 enableButtons(true);
-                // Clears the page's DataContext, so bindings to the view model no longer update.
-                DataContext = null;
                 ConfigFileVariables.WoWInstalled = true;
                 ConfigManager.SaveConfig();
                 setPlayButton(setButtonText());
