@@ -140,8 +140,8 @@ namespace DrataZa.data.config
                     using var client = new HttpClient(handler);
 
                     using var stream = await client.GetStreamAsync(updateUrl);
-                    using var file = new FileStream(tempZipPath, FileMode.Create);
-                    await stream.CopyToAsync(file);
+                    using (var file = new FileStream(tempZipPath, FileMode.Create))
+                        await stream.CopyToAsync(file);
 
                     // copy and verify
                     File.Copy(tempZipPath, zipCopy, true);
@@ -177,8 +177,8 @@ namespace DrataZa.data.config
             using var handler = new HttpClientHandler { AllowAutoRedirect = true };
             using var client = new HttpClient(handler);
             using var stream = await client.GetStreamAsync(updateUrl);
-            using var file = new FileStream(tempPath, FileMode.Create);
-            await stream.CopyToAsync(file);
+            using (var file = new FileStream(tempPath, FileMode.Create))
+                await stream.CopyToAsync(file);
 
             string zipCopy = Path.Combine(Path.GetTempPath(), "launcher_update_copy.zip");
             File.Copy(tempPath, zipCopy, true);

@@ -578,9 +578,19 @@ namespace DrataZa.pages.swg
             // URL of the README markdown
             string markdownUrl = "https://patchnotes.example/SWG-Patch-notes/main/README.md";
 
-            // Download markdown
+            // Download markdown; a failed download is written to debug output and the notes are
+            // not shown.
             using HttpClient http = new HttpClient();
-            string markdown = await http.GetStringAsync(markdownUrl);
+            string markdown;
+            try
+            {
+                markdown = await http.GetStringAsync(markdownUrl);
+            }
+            catch (HttpRequestException ex)
+            {
+                Debug.WriteLine("Error loading patch notes: " + ex.Message);
+                return;
+            }
 
             // Convert Markdown to HTML using Markdig
             string htmlBody = Markdown.ToHtml(markdown);

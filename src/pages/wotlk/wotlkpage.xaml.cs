@@ -499,11 +499,20 @@ namespace DrataZa.pages.wotlk
         );
             // 2) Download and parse the Markdown
             string markdownUrl = "https://patchnotes.example/README.md";
-            // A network failure or an HTTP error status throws here, and the patch notes are then
-            // not shown.
+            // A network failure or an HTTP error status is written to debug output, and the patch
+            // notes are then not shown.
             using var http = new HttpClient();
 
-            string markdown = await http.GetStringAsync(markdownUrl);
+            string markdown;
+            try
+            {
+                markdown = await http.GetStringAsync(markdownUrl);
+            }
+            catch (HttpRequestException ex)
+            {
+                Debug.WriteLine("Error loading patch notes: " + ex.Message);
+                return;
+            }
             // Convert Markdown -> HTML using Markdig
             string htmlBody = Markdig.Markdown.ToHtml(markdown);
             // CSS braces are doubled because this is an interpolated string.
