@@ -63,6 +63,25 @@ namespace DrataZa.Tests
         }
 
         [Fact]
+        public async Task ManifestPathLeavingTheInstallFolderIsNotWritten()
+        {
+            string outside = installDir + "-outside.txt";
+            server.Files["outside.txt"] = Encoding.UTF8.GetBytes("outside");
+            var entry = new { Name = "outside.txt", Path = "../" + Path.GetFileName(outside), Url = server.Url + "outside.txt" };
+            server.Files["Wrath-of-Vexgate/manifest.json"] = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { Manifest = new[] { entry } }));
+            try
+            {
+                // The refusal ends in the launcher's error box, which needs WPF and so throws here.
+                await Record.ExceptionAsync(() => ManifestManager.CheckAndUpdateFiles(null, new DownloadItem()));
+                Assert.False(File.Exists(outside));
+            }
+            finally
+            {
+                File.Delete(outside);
+            }
+        }
+
+        [Fact]
         public async Task PatchIsFlaggedFetchedAndThenCleared()
         {
             // No patch manifest on the server: nothing to patch.

@@ -99,7 +99,7 @@ namespace DrataZa.data.swg
 
                 foreach (var file in work)
                 {
-                    string stagingPath = Path.Combine(stagingRoot, file.Path);
+                    string stagingPath = PathInside(stagingRoot, file.Path);
                     Directory.CreateDirectory(Path.GetDirectoryName(stagingPath)!);
 
                     string url = string.IsNullOrWhiteSpace(file.Url) ? (BaseUrl + file.Path) : file.Url;
@@ -274,7 +274,7 @@ namespace DrataZa.data.swg
                     }
 
                     // Always download into the structured equivalent under staging
-                    string dest = Path.Combine(stagingRoot, file.Path);
+                    string dest = PathInside(stagingRoot, file.Path);
                     Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
 
                     string url = string.IsNullOrWhiteSpace(file.Url) ? (BaseUrl + file.Path) : file.Url;
@@ -337,6 +337,17 @@ namespace DrataZa.data.swg
         }
 
 
+
+        // A manifest path is relative to its folder: one that leaves it ("..\" or a rooted path)
+        // is refused, so no download is written outside the staging or install folder.
+        internal static string PathInside(string folder, string manifestPath)
+        {
+            string root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder)) + Path.DirectorySeparatorChar;
+            string full = Path.GetFullPath(Path.Combine(root, manifestPath));
+            if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidOperationException($"Manifest path leaves the install folder: {manifestPath}");
+            return full;
+        }
 
         private static string NewStagingRoot(string tag)
             => Path.Combine(Path.GetTempPath(),

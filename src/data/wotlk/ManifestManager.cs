@@ -69,7 +69,7 @@ namespace DrataZa.data.wotlk
                         continue;
                     }
 
-                    string localPath = LocalPath(file);
+                    string localPath = SWGManifestManager.PathInside(ConfigFileVariables.WoWInstallDirectory, file.Path);
                     Directory.CreateDirectory(Path.GetDirectoryName(localPath)!);
                     string url = string.IsNullOrWhiteSpace(file.Url) ? (baseUrl + file.Path) : file.Url;
 
