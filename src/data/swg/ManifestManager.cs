@@ -51,6 +51,7 @@ namespace DrataZa.data.swg
         public static async Task CheckAndUpdateFiles(IProgress<DownloadItem>? progress, DownloadItem boundItem)
         {
             string stagingRoot = NewStagingRoot("full");
+            bool handedToHelper = false;
             try
             {
                 Application.Current.Dispatcher.Invoke(() =>
@@ -117,11 +118,12 @@ namespace DrataZa.data.swg
                     });
                 }
 
-                // Apply: direct copy if we have write; else elevate to worker
-                await ApplyStagedPayloadOrElevate(stagingRoot, ConfigFileVariables.SWGInstallDirectory)
+                // Apply: direct copy if we have write; else elevate to worker, which then owns the
+                // staging folder and finishes the install
+                handedToHelper = !await ApplyStagedPayloadOrElevate(stagingRoot, ConfigFileVariables.SWGInstallDirectory)
                     .ConfigureAwait(false);
 
-                cd();
+                if (!handedToHelper) cd();
             }
             catch (Exception ex)
             {
@@ -133,7 +135,7 @@ namespace DrataZa.data.swg
             }
             finally
             {
-                try { if (Directory.Exists(stagingRoot)) Directory.Delete(stagingRoot, recursive: true); } catch { }
+                try { if (!handedToHelper && Directory.Exists(stagingRoot)) Directory.Delete(stagingRoot, recursive: true); } catch { }
             }
         }
 
@@ -253,6 +255,7 @@ namespace DrataZa.data.swg
         public static async Task RunPatchUpdate(IProgress<DownloadItem>? progress, DownloadItem boundItem)
         {
             string stagingRoot = NewStagingRoot("patch");
+            bool handedToHelper = false;
             try
             {
                
@@ -284,33 +287,40 @@ namespace DrataZa.data.swg
                         throw new InvalidOperationException($"Hash mismatch for {file.Name ?? file.Path} (patch).");
                 }
 
-                await ApplyStagedPayloadOrElevate(stagingRoot, ConfigFileVariables.SWGInstallDirectory)
+                handedToHelper = !await ApplyStagedPayloadOrElevate(stagingRoot, ConfigFileVariables.SWGInstallDirectory)
                       .ConfigureAwait(false);
 
             }
+            catch (Exception ex)
+            {
+                // The page's caller is async void, so a failed patch is shown, not thrown
+                ce(ex.Message + "\nLauncher timed out or failed. Try restarting download; if it persists, contact admin.");
+            }
             finally
             {
-                try { if (Directory.Exists(stagingRoot)) Directory.Delete(stagingRoot, recursive: true); } catch { }
+                try { if (!handedToHelper && Directory.Exists(stagingRoot)) Directory.Delete(stagingRoot, recursive: true); } catch { }
             }
         }
 
 
 
-        private static async Task ApplyStagedPayloadOrElevate(string stagedRoot, string installDir)
+        // True once the files are copied; false when the elevated worker was started to copy them.
+        private static async Task<bool> ApplyStagedPayloadOrElevate(string stagedRoot, string installDir)
         {
             try
             {
                 Directory.CreateDirectory(installDir);
                 // direct copy
                 CopyTree(stagedRoot, installDir);
+                return true;
             }
             catch (UnauthorizedAccessException)
             {
                 string? mlExe = FindMultiLauncherExe();
                 if (mlExe is null)
                 {
-                    AppMessageBox msgBox = new AppMessageBox("Apply Error", "Missing MultiLauncher to apply files with elevation.");
-                    msgBox.ShowDialog();
+                    Application.Current.Dispatcher.Invoke(() =>
+                        new AppMessageBox("Apply Error", "Missing MultiLauncher to apply files with elevation.").ShowDialog());
                     throw;
                 }
 
@@ -326,11 +336,12 @@ namespace DrataZa.data.swg
                     };
                     Process.Start(psi);
                     await Application.Current.Dispatcher.InvokeAsync(() => Application.Current.Shutdown());
+                    return false;
                 }
                 catch (Exception ex)
                 {
-                    AppMessageBox msgBox = new AppMessageBox("Elevation Error", $"Could not elevate to finish the install:\n\n{ex.Message}");
-                    msgBox.ShowDialog();
+                    Application.Current.Dispatcher.Invoke(() =>
+                        new AppMessageBox("Elevation Error", $"Could not elevate to finish the install:\n\n{ex.Message}").ShowDialog());
                     throw;
                 }
             }
