@@ -246,8 +246,8 @@ namespace DrataZa.pages.swg
 
             bool patchRequired = await ManifestManager.CheckPatchRequired();
 
-            // This is the copy taken at construction, not the live config flag used elsewhere.
-            if (patchRequired && this.SWGInstalled)
+            // The live config flag, so a game installed during this session is patched too.
+            if (patchRequired && ConfigFileVariables.SWGInstalled)
             {
                 this.patchUpdatePending = true;
                 // The button image comes from the redraw inside enableButtons, picking up the

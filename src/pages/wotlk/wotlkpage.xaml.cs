@@ -136,9 +136,9 @@ namespace DrataZa.pages.wotlk
             bool patchRequired = await ManifestManager.CheckPatchRequired(progress);
             if (patchRequired)
             {
-                // This reads the construction-time snapshot, not the live config flag. When the
-                // snapshot is false, a required patch only refreshes the button image.
-                if (WoWInstalled)
+                // The live config flag, so a game installed during this session is patched too.
+                // When it is false, a required patch only refreshes the button image.
+                if (ConfigFileVariables.WoWInstalled)
                 {
                     patchUpdatePending = true;
                     setPlayButton(setButtonText());
