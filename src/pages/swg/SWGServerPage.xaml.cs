@@ -347,8 +347,8 @@ namespace DrataZa.pages.swg
                 ConfigFileVariables.SWGInstallDirectory, "SWG-Ancient-Empire.exe"
             );
 
-            // Patch first, then launch, then install. When SWGDirSet is false, none of the
-            // branches runs.
+            // Patch first, then launch, then install. When SWGDirSet is false, only the install
+            // branch runs, and it asks for the directory first.
             if (this.patchUpdatePending && this.SWGDirSet && ConfigFileVariables.SWGInstalled)
             {
                 // Download and apply patch
@@ -410,7 +410,7 @@ namespace DrataZa.pages.swg
 
 
             }
-            else if (this.SWGDirSet && ConfigFileVariables.SWGInstalled == false)
+            else if (ConfigFileVariables.SWGInstalled == false)
             {
                 // download and install
                 CheckSWGInstallDirectory();
