@@ -39,32 +39,32 @@ namespace DrataZa.pages.launcher
 
         /// <summary>
         /// Loaded fires every time the page enters the visual tree, so returning to this page
-        /// repeats the whole download. Because the method is async void, any exception other than
-        /// HttpRequestException is not caught here.
+        /// repeats the whole download. Because the method is async void, every failure is caught
+        /// here, a missing WebView2 runtime and a timed-out download included.
         /// </summary>
         private async void NewsPage_Loaded(object sender, RoutedEventArgs e)
         {
-            // 1) Ensure WebView2 core is ready
-            await PatchWebView.EnsureCoreWebView2Async();
-
-            // 2) Make the WebView’s own background transparent
-            PatchWebView.DefaultBackgroundColor = System.Drawing.Color.Transparent;
-
-            // The patch notes are static content and need no scripting
-            PatchWebView.CoreWebView2.Settings.IsScriptEnabled = false;
-
-            // This maps the host "app" to the process working directory ("."), which is not
-            // necessarily the executable's folder.
-            PatchWebView.CoreWebView2.SetVirtualHostNameToFolderMapping(
-    "app", ".", CoreWebView2HostResourceAccessKind.Allow);
-
-
-            const string markdownUrl =
-            "https://patchnotes.example/README.md";
-
             using var http = new HttpClient();
             try
             {
+                // 1) Ensure WebView2 core is ready
+                await PatchWebView.EnsureCoreWebView2Async();
+
+                // 2) Make the WebView’s own background transparent
+                PatchWebView.DefaultBackgroundColor = System.Drawing.Color.Transparent;
+
+                // The patch notes are static content and need no scripting
+                PatchWebView.CoreWebView2.Settings.IsScriptEnabled = false;
+
+                // This maps the host "app" to the process working directory ("."), which is not
+                // necessarily the executable's folder.
+                PatchWebView.CoreWebView2.SetVirtualHostNameToFolderMapping(
+        "app", ".", CoreWebView2HostResourceAccessKind.Allow);
+
+
+                const string markdownUrl =
+                "https://patchnotes.example/README.md";
+
                 // 1) Download & convert Markdown to HTML
                 string markdown = await http.GetStringAsync(markdownUrl);
                 // With DisableHtml, raw HTML inside the Markdown is not emitted as markup, so the
@@ -121,10 +121,9 @@ namespace DrataZa.pages.launcher
                         </html>";
                 PatchWebView.NavigateToString(fullHtml);
             }
-            catch (HttpRequestException ex)
+            catch (Exception ex)
             {
-                // Only HTTP failures are handled. In that case the web view is left without the
-                // notes and the error goes to debug output.
+                // The web view is left without the notes and the error goes to debug output.
                 System.Diagnostics.Debug.WriteLine("Error loading patch notes: " + ex.Message);
             }
             finally

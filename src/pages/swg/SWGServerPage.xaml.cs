@@ -562,31 +562,31 @@ namespace DrataZa.pages.swg
         {
            await this.updateCheck();
 
-            // Initialize WebView2
-            await webView.EnsureCoreWebView2Async();
-            // Transparent so the semi-opaque panel in the HTML shows the page behind it.
-            webView.DefaultBackgroundColor = System.Drawing.Color.Transparent;
-
-
-
-            // "." resolves against the process working directory, which is not necessarily the
-            // executable's folder.
-            webView.CoreWebView2.SetVirtualHostNameToFolderMapping(
-            "app", ".", CoreWebView2HostResourceAccessKind.Allow
-            );
-
-            // URL of the README markdown
-            string markdownUrl = "https://patchnotes.example/SWG-Patch-notes/main/README.md";
-
-            // Download markdown; a failed download is written to debug output and the notes are
-            // not shown.
-            using HttpClient http = new HttpClient();
             string markdown;
             try
             {
+                // Initialize WebView2
+                await webView.EnsureCoreWebView2Async();
+                // Transparent so the semi-opaque panel in the HTML shows the page behind it.
+                webView.DefaultBackgroundColor = System.Drawing.Color.Transparent;
+
+
+
+                // "." resolves against the process working directory, which is not necessarily the
+                // executable's folder.
+                webView.CoreWebView2.SetVirtualHostNameToFolderMapping(
+                "app", ".", CoreWebView2HostResourceAccessKind.Allow
+                );
+
+                // URL of the README markdown
+                string markdownUrl = "https://patchnotes.example/SWG-Patch-notes/main/README.md";
+
+                // Download markdown; any failure, a missing WebView2 runtime or a timed-out download
+                // included, is written to debug output and the notes are not shown.
+                using HttpClient http = new HttpClient();
                 markdown = await http.GetStringAsync(markdownUrl);
             }
-            catch (HttpRequestException ex)
+            catch (Exception ex)
             {
                 Debug.WriteLine("Error loading patch notes: " + ex.Message);
                 return;

@@ -487,28 +487,27 @@ namespace DrataZa.pages.wotlk
 
         private async void NewsPage_Loaded(object sender, RoutedEventArgs e)
         {
-            // 1) Wait for CoreWebView2 to initialize
-            await webView.EnsureCoreWebView2Async();
-            // Transparent background
-            webView.DefaultBackgroundColor = System.Drawing.Color.Transparent;
-            // Lets the page load local files from the folder "." through the host name "app".
-            webView.CoreWebView2.SetVirtualHostNameToFolderMapping(
-          "app",            // pseudo-domain
-          ".",              // folder relative to exe
-          Microsoft.Web.WebView2.Core.CoreWebView2HostResourceAccessKind.Allow
-        );
-            // 2) Download and parse the Markdown
-            string markdownUrl = "https://patchnotes.example/README.md";
-            // A network failure or an HTTP error status is written to debug output, and the patch
-            // notes are then not shown.
-            using var http = new HttpClient();
-
             string markdown;
             try
             {
+                // 1) Wait for CoreWebView2 to initialize
+                await webView.EnsureCoreWebView2Async();
+                // Transparent background
+                webView.DefaultBackgroundColor = System.Drawing.Color.Transparent;
+                // Lets the page load local files from the folder "." through the host name "app".
+                webView.CoreWebView2.SetVirtualHostNameToFolderMapping(
+              "app",            // pseudo-domain
+              ".",              // folder relative to exe
+              Microsoft.Web.WebView2.Core.CoreWebView2HostResourceAccessKind.Allow
+            );
+                // 2) Download and parse the Markdown
+                string markdownUrl = "https://patchnotes.example/README.md";
+                // Any failure, a missing WebView2 runtime or a timed-out download included, is
+                // written to debug output, and the patch notes are then not shown.
+                using var http = new HttpClient();
                 markdown = await http.GetStringAsync(markdownUrl);
             }
-            catch (HttpRequestException ex)
+            catch (Exception ex)
             {
                 Debug.WriteLine("Error loading patch notes: " + ex.Message);
                 return;
