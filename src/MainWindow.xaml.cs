@@ -242,14 +242,16 @@ namespace DrataZa
                 // lParam points to the system's own struct, so it is copied out, edited and
                 // written back.
                 var mmi = Marshal.PtrToStructure<MINMAXINFO>(lParam);
-                int dipWidth = (int)this.Width;
-                int dipHeight = (int)this.Height;
+                // The track sizes are in device pixels, so the DIP size is scaled by the DPI.
+                var dpi = VisualTreeHelper.GetDpi(this);
+                int pixelWidth = (int)Math.Round(this.Width * dpi.DpiScaleX);
+                int pixelHeight = (int)Math.Round(this.Height * dpi.DpiScaleY);
 
                 // Lock exact size
-                mmi.ptMinTrackSize.x = dipWidth;
-                mmi.ptMinTrackSize.y = dipHeight;
-                mmi.ptMaxTrackSize.x = dipWidth;
-                mmi.ptMaxTrackSize.y = dipHeight;
+                mmi.ptMinTrackSize.x = pixelWidth;
+                mmi.ptMinTrackSize.y = pixelHeight;
+                mmi.ptMaxTrackSize.x = pixelWidth;
+                mmi.ptMaxTrackSize.y = pixelHeight;
 
                 Marshal.StructureToPtr(mmi, lParam, true);
                 // Marking the message handled keeps WPF's own min/max handling from overriding
