@@ -118,7 +118,7 @@ namespace DrataZa.pages.launcher
         private void CommitItem_Click(object sender, RoutedEventArgs e)
         {
             // Any other sender, or a parameter that is not a string, is ignored.
-            if (sender is System.Windows.Forms.Button button && button.CommandParameter is string url)
+            if (sender is Button button && button.CommandParameter is string url)
             {
                 try
                 {
