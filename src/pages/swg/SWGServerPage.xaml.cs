@@ -23,6 +23,8 @@ namespace DrataZa.pages.swg
     {
         private SWGPageViewModel _viewModel;
         private bool patchUpdatePending = false;
+        // The play button's hover handlers now on it, removed before setSWGPlayButton adds its own
+        private System.Windows.Input.MouseEventHandler? playEnter, playLeave;
         /// <summary>
         /// Copied from ConfigFileVariables.SWGInstalled once, when the page is created; being a
         /// bool, later changes to the config value do not reach this field.
@@ -488,6 +490,8 @@ namespace DrataZa.pages.swg
         {
             try
             {
+                this.PlayInstallUpdate.MouseEnter -= playEnter;
+                this.PlayInstallUpdate.MouseLeave -= playLeave;
                 // Enabled uses the normal and "-hover" images. Disabled uses the "-grey" image for
                 // both states. For example, "swgplay" loads swgplay.png and swgplay-hover.png.
                 if (this.PlayInstallUpdate.IsEnabled) 
@@ -512,8 +516,8 @@ namespace DrataZa.pages.swg
                     };
 
                     // Add mouse enter/leave handlers
-                    this.PlayInstallUpdate.MouseEnter += (s, e) => this.PlayInstallUpdate.Background = hoverBrush;
-                    this.PlayInstallUpdate.MouseLeave += (s, e) => this.PlayInstallUpdate.Background = brush;
+                    this.PlayInstallUpdate.MouseEnter += playEnter = (s, e) => this.PlayInstallUpdate.Background = hoverBrush;
+                    this.PlayInstallUpdate.MouseLeave += playLeave = (s, e) => this.PlayInstallUpdate.Background = brush;
                 }
 
                 else
@@ -537,8 +541,8 @@ namespace DrataZa.pages.swg
                     };
 
                     // Add mouse enter/leave handlers
-                    this.PlayInstallUpdate.MouseEnter += (s, e) => this.PlayInstallUpdate.Background = hoverBrush;
-                    this.PlayInstallUpdate.MouseLeave += (s, e) => this.PlayInstallUpdate.Background = brush;
+                    this.PlayInstallUpdate.MouseEnter += playEnter = (s, e) => this.PlayInstallUpdate.Background = hoverBrush;
+                    this.PlayInstallUpdate.MouseLeave += playLeave = (s, e) => this.PlayInstallUpdate.Background = brush;
                 }
             }
             catch (Exception ex)

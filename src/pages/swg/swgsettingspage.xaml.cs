@@ -15,6 +15,8 @@ namespace DrataZa.pages.swg
     public partial class SWGSettingsPage : Page
     {
         private SWGPageViewModel _viewModel;
+        // The hover handlers now on each button, removed before the next image set adds its own
+        private System.Windows.Input.MouseEventHandler? verifyEnter, verifyLeave, directoryEnter, directoryLeave;
         /// <summary>
         /// The page reads its directory from config in onLoad before the view model exists, so that
         /// text does not come from data binding.
@@ -49,6 +51,8 @@ namespace DrataZa.pages.swg
         {
             try
             {
+                VerifyFilesButton.MouseEnter -= verifyEnter;
+                VerifyFilesButton.MouseLeave -= verifyLeave;
                 if (VerifyFilesButton.IsEnabled == true)
                 {
                     var brush = new ImageBrush
@@ -69,10 +73,10 @@ namespace DrataZa.pages.swg
                         AlignmentX = AlignmentX.Center,
                         AlignmentY = AlignmentY.Center
                     };
-                    VerifyFilesButton.MouseEnter += (s, e) => VerifyFilesButton.Background = hoverBrush;
+                    VerifyFilesButton.MouseEnter += verifyEnter = (s, e) => VerifyFilesButton.Background = hoverBrush;
                     // MouseLeave puts back the base brush, so the hover image shows only while the
                     // pointer is over the button.
-                    VerifyFilesButton.MouseLeave += (s, e) => VerifyFilesButton.Background = brush;
+                    VerifyFilesButton.MouseLeave += verifyLeave = (s, e) => VerifyFilesButton.Background = brush;
                 }
                 else
                 {
@@ -94,9 +98,9 @@ namespace DrataZa.pages.swg
                         AlignmentX = AlignmentX.Center,
                         AlignmentY = AlignmentY.Center
                     };
-                    VerifyFilesButton.MouseEnter += (s, e) => VerifyFilesButton.Background = hoverBrush;
+                    VerifyFilesButton.MouseEnter += verifyEnter = (s, e) => VerifyFilesButton.Background = hoverBrush;
                     // Both brushes are grey, so hovering over a disabled button shows no change.
-                    VerifyFilesButton.MouseLeave += (s, e) => VerifyFilesButton.Background = brush;
+                    VerifyFilesButton.MouseLeave += verifyLeave = (s, e) => VerifyFilesButton.Background = brush;
 
                 }
             }
@@ -116,6 +120,8 @@ namespace DrataZa.pages.swg
         {
             try
             {
+                ChangeDirectoryButton.MouseEnter -= directoryEnter;
+                ChangeDirectoryButton.MouseLeave -= directoryLeave;
                 if (ChangeDirectoryButton.IsEnabled == true)
                 {
                     var brush = new ImageBrush
@@ -136,8 +142,8 @@ namespace DrataZa.pages.swg
                         AlignmentX = AlignmentX.Center,
                         AlignmentY = AlignmentY.Center
                     };
-                    ChangeDirectoryButton.MouseEnter += (s, e) => ChangeDirectoryButton.Background = hoverBrush;
-                    ChangeDirectoryButton.MouseLeave += (s, e) => ChangeDirectoryButton.Background = brush;
+                    ChangeDirectoryButton.MouseEnter += directoryEnter = (s, e) => ChangeDirectoryButton.Background = hoverBrush;
+                    ChangeDirectoryButton.MouseLeave += directoryLeave = (s, e) => ChangeDirectoryButton.Background = brush;
                 }
                 else
                 {
@@ -159,8 +165,8 @@ namespace DrataZa.pages.swg
                         AlignmentX = AlignmentX.Center,
                         AlignmentY = AlignmentY.Center
                     };
-                    ChangeDirectoryButton.MouseEnter += (s, e) => ChangeDirectoryButton.Background = hoverBrush;
-                    ChangeDirectoryButton.MouseLeave += (s, e) => ChangeDirectoryButton.Background = brush;
+                    ChangeDirectoryButton.MouseEnter += directoryEnter = (s, e) => ChangeDirectoryButton.Background = hoverBrush;
+                    ChangeDirectoryButton.MouseLeave += directoryLeave = (s, e) => ChangeDirectoryButton.Background = brush;
                 }
             }
             catch (Exception ex) {

@@ -3,6 +3,7 @@ using DrataZa.data.config;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
@@ -13,6 +14,9 @@ namespace DrataZa.pages.wotlk
     /// </summary>
     public partial class WoWSettingsPage : Page
     {
+        // The hover handlers now on each button, removed before the next image set adds its own
+        private readonly Dictionary<Button, (MouseEventHandler enter, MouseEventHandler leave)> hoverHandlers = new();
+
         public WoWSettingsPage()
         {
             InitializeComponent();
@@ -44,6 +48,11 @@ namespace DrataZa.pages.wotlk
         {
             try
             {
+                if (hoverHandlers.TryGetValue(button, out var old))
+                {
+                    button.MouseEnter -= old.enter;
+                    button.MouseLeave -= old.leave;
+                }
                 string normal = button.IsEnabled ? image : image + "-grey";
                 string hover = button.IsEnabled ? hoverImage : image + "-grey";
 
@@ -64,8 +73,9 @@ namespace DrataZa.pages.wotlk
                     AlignmentX = AlignmentX.Center,
                     AlignmentY = AlignmentY.Center
                 };
-                button.MouseEnter += (s, e) => button.Background = hoverBrush;
-                button.MouseLeave += (s, e) => button.Background = brush;
+                hoverHandlers[button] = ((s, e) => button.Background = hoverBrush, (s, e) => button.Background = brush);
+                button.MouseEnter += hoverHandlers[button].enter;
+                button.MouseLeave += hoverHandlers[button].leave;
             }
             catch (Exception ex)
             {

@@ -51,6 +51,8 @@ namespace DrataZa.pages.wotlk
     {
         WotlkPageViewModel? _viewModel;
         private bool patchUpdatePending = false;
+        // The play button's hover handlers now on it, removed before setPlayButton adds its own
+        private System.Windows.Input.MouseEventHandler? playEnter, playLeave;
         /// <summary>
         /// This copies the config flag once, when the page is built, and does not follow later
         /// changes to ConfigFileVariables.WoWInstalled.
@@ -414,6 +416,8 @@ namespace DrataZa.pages.wotlk
             // here, and the previous background stays.
             try
             {
+                PlayInstallUpdate.MouseEnter -= playEnter;
+                PlayInstallUpdate.MouseLeave -= playLeave;
                 if (PlayInstallUpdate.IsEnabled)
                 {
                     // Configure ImageBrush
@@ -436,8 +440,8 @@ namespace DrataZa.pages.wotlk
                         AlignmentY = AlignmentY.Center
                     };
 
-                    PlayInstallUpdate.MouseEnter += (s, e) => PlayInstallUpdate.Background = hoverBrush;
-                    PlayInstallUpdate.MouseLeave += (s, e) => PlayInstallUpdate.Background = brush;
+                    PlayInstallUpdate.MouseEnter += playEnter = (s, e) => PlayInstallUpdate.Background = hoverBrush;
+                    PlayInstallUpdate.MouseLeave += playLeave = (s, e) => PlayInstallUpdate.Background = brush;
                 }
                 else
                 {
@@ -461,8 +465,8 @@ namespace DrataZa.pages.wotlk
                         AlignmentY = AlignmentY.Center
                     };
 
-                    PlayInstallUpdate.MouseEnter += (s, e) => PlayInstallUpdate.Background = hoverBrush;
-                    PlayInstallUpdate.MouseLeave += (s, e) => PlayInstallUpdate.Background = brush;
+                    PlayInstallUpdate.MouseEnter += playEnter = (s, e) => PlayInstallUpdate.Background = hoverBrush;
+                    PlayInstallUpdate.MouseLeave += playLeave = (s, e) => PlayInstallUpdate.Background = brush;
 
                 }
 
