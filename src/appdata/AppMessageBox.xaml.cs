@@ -31,7 +31,7 @@ namespace DrataZa.appdata
 
         public void SetRightButtonAction(Action newAction)
         {
-            _leftButtonAction = newAction;
+            _rightButtonAction = newAction;
 
         }
 

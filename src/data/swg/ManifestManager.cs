@@ -110,13 +110,14 @@ namespace DrataZa.data.swg
 
                     if (!VerifyFileHash(stagingPath, file.Hash))
                         throw new InvalidOperationException($"Hash mismatch for {file.Name ?? file.Path}. Download may be corrupted.");
-
-                    await Task.Delay(10).ConfigureAwait(false);
-                    Application.Current.Dispatcher.Invoke(() =>
-                    {
-                        PageHandler.SWGPageREF.FileSizeTextBlock.Visibility = Visibility.Hidden;
-                    });
                 }
+
+                // The size stays shown until the last file is in
+                await Task.Delay(10).ConfigureAwait(false);
+                Application.Current.Dispatcher.Invoke(() =>
+                {
+                    PageHandler.SWGPageREF.FileSizeTextBlock.Visibility = Visibility.Hidden;
+                });
 
                 // Apply: direct copy if we have write; else elevate to worker, which then owns the
                 // staging folder and finishes the install

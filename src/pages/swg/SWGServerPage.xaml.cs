@@ -179,7 +179,7 @@ namespace DrataZa.pages.swg
                     setButtonText();
                 }
             }
-            setButtonText();
+            setSWGPlayButton(setButtonText());
             ConfigManager.SaveConfig();
             
         }
@@ -375,13 +375,14 @@ namespace DrataZa.pages.swg
                         EnableRaisingEvents = true    // So we get notified when it exits
                     };
                     // Process.Exited is raised on a thread-pool thread, so the button update must
-                    // be marshalled to the UI dispatcher.
+                    // be marshalled to the UI dispatcher. The process is released once it exits.
                     process.Exited += (s, a) =>
                     {
                         Application.Current.Dispatcher.Invoke(() =>
                         {
                             enableButtons(true);
                         });
+                        process.Dispose();
                     };
 
                     try

@@ -259,7 +259,7 @@ namespace DrataZa.pages.swg
             if (File.Exists(exePath))
             {
                 // Prepare the ProcessStartInfo
-                Process launcherProcess = new Process
+                using Process launcherProcess = new Process
                 {
                     StartInfo = new ProcessStartInfo
                     {

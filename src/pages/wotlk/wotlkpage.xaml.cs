@@ -291,13 +291,15 @@ namespace DrataZa.pages.wotlk
                     };
 
                     // Exited is raised off the UI thread, and only because EnableRaisingEvents is
-                    // set, so button changes are marshalled to the dispatcher.
+                    // set, so button changes are marshalled to the dispatcher. The process is
+                    // released once it exits.
                     process.Exited += (s, p) =>
                     {
                         Application.Current.Dispatcher.Invoke(() =>
                         {
                             enableButtons(true); // Re-enable buttons when game closes
                         });
+                        process.Dispose();
                     };
 
                     // The cache delete is inside the try, so a locked cache folder stops the
