@@ -23,7 +23,7 @@ namespace DrataZa.data.swg
         private static readonly HttpClient http = new HttpClient();
 
 
-        internal static void cd()
+        internal static void CompleteInstall()
         {
             SWGInstalled = true;
             ConfigFileVariables.SWGInstalled = true;
@@ -35,7 +35,7 @@ namespace DrataZa.data.swg
             });
 
         }
-        internal static void ce(string msg)
+        internal static void ShowError(string msg)
         {
             Application.Current.Dispatcher.Invoke(() =>
             {
@@ -64,7 +64,7 @@ namespace DrataZa.data.swg
                 var manifest = await DownloadManifest().ConfigureAwait(false);
                 if (manifest?.Manifest == null || manifest.Manifest.Count == 0)
                 {
-                    ce($"Failed to download or parse manifest.\nTry restarting download; if it persists, contact admin.\nManifest: {ManifestFile}");
+                    ShowError($"Failed to download or parse manifest.\nTry restarting download; if it persists, contact admin.\nManifest: {ManifestFile}");
                     Application.Current.Dispatcher.Invoke(() => PageHandler.SWGPageREF.FileNameTextBlock.Text = "");
                     return;
                 }
@@ -87,7 +87,7 @@ namespace DrataZa.data.swg
 
                 if (work.Count == 0)
                 {
-                    cd(); // already up-to-date
+                    CompleteInstall(); // already up-to-date
                     return;
                 }
 
@@ -124,7 +124,7 @@ namespace DrataZa.data.swg
                 handedToHelper = !await ApplyStagedPayloadOrElevate(stagingRoot, ConfigFileVariables.SWGInstallDirectory)
                     .ConfigureAwait(false);
 
-                if (!handedToHelper) cd();
+                if (!handedToHelper) CompleteInstall();
             }
             catch (Exception ex)
             {
@@ -295,7 +295,7 @@ namespace DrataZa.data.swg
             catch (Exception ex)
             {
                 // The page's caller is async void, so a failed patch is shown, not thrown
-                ce(ex.Message + "\nLauncher timed out or failed. Try restarting download; if it persists, contact admin.");
+                ShowError(ex.Message + "\nLauncher timed out or failed. Try restarting download; if it persists, contact admin.");
             }
             finally
             {

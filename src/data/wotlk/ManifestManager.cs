@@ -54,7 +54,7 @@ namespace DrataZa.data.wotlk
                 var manifest = await SWGManifestManager.DownloadManifest(manifestFile, baseUrl).ConfigureAwait(false);
                 if (manifest?.Manifest == null || manifest.Manifest.Count == 0)
                 {
-                    SWGManifestManager.ce($"Failed to download or parse manifest.\nTry restarting download; if it persists, contact admin.\nManifest: {manifestFile}");
+                    SWGManifestManager.ShowError($"Failed to download or parse manifest.\nTry restarting download; if it persists, contact admin.\nManifest: {manifestFile}");
                     return;
                 }
 
@@ -82,7 +82,7 @@ namespace DrataZa.data.wotlk
             }
             catch (Exception ex)
             {
-                SWGManifestManager.ce(ex.Message + "\nLauncher timed out or failed. Try restarting download; if it persists, contact admin.");
+                SWGManifestManager.ShowError(ex.Message + "\nLauncher timed out or failed. Try restarting download; if it persists, contact admin.");
             }
         }
     }
