@@ -487,7 +487,7 @@ namespace DrataZa.pages.swg
             }
         }
 
-        public void setSWGPlayButton(string imageOne)
+        public void setSWGPlayButton(string imageName)
         {
             try
             {
@@ -500,7 +500,7 @@ namespace DrataZa.pages.swg
                     // Create and store the original brush
                     var brush = new ImageBrush
                     {
-                        ImageSource = new BitmapImage(new Uri("pack://application:,,,/data/img/swg/" + imageOne + ".png")),
+                        ImageSource = new BitmapImage(new Uri("pack://application:,,,/data/img/swg/" + imageName + ".png")),
                         Stretch = Stretch.Fill,
                         AlignmentX = AlignmentX.Center,
                         AlignmentY = AlignmentY.Center
@@ -510,7 +510,7 @@ namespace DrataZa.pages.swg
                     // Create and store the hover brush
                     var hoverBrush = new ImageBrush
                     {
-                        ImageSource = new BitmapImage(new Uri("pack://application:,,,/data/img/swg/" + imageOne + "-hover.png")),
+                        ImageSource = new BitmapImage(new Uri("pack://application:,,,/data/img/swg/" + imageName + "-hover.png")),
                         Stretch = Stretch.Fill,
                         AlignmentX = AlignmentX.Center,
                         AlignmentY = AlignmentY.Center
@@ -525,7 +525,7 @@ namespace DrataZa.pages.swg
                 {
                     var brush = new ImageBrush
                     {
-                        ImageSource = new BitmapImage(new Uri("pack://application:,,,/data/img/swg/" + imageOne + "-grey.png")),
+                        ImageSource = new BitmapImage(new Uri("pack://application:,,,/data/img/swg/" + imageName + "-grey.png")),
                         Stretch = Stretch.Fill,
                         AlignmentX = AlignmentX.Center,
                         AlignmentY = AlignmentY.Center
@@ -535,7 +535,7 @@ namespace DrataZa.pages.swg
                     // Create and store the hover brush
                     var hoverBrush = new ImageBrush
                     {
-                        ImageSource = new BitmapImage(new Uri("pack://application:,,,/data/img/swg/" + imageOne + "-grey.png")),
+                        ImageSource = new BitmapImage(new Uri("pack://application:,,,/data/img/swg/" + imageName + "-grey.png")),
                         Stretch = Stretch.Fill,
                         AlignmentX = AlignmentX.Center,
                         AlignmentY = AlignmentY.Center

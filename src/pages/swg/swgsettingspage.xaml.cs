@@ -42,12 +42,12 @@ namespace DrataZa.pages.swg
 
         #region Button Images
         /// <summary>
-        /// imageOne is a base file name under data/img/swg. For "verify", an enabled button uses
+        /// imageName is a base file name under data/img/swg. For "verify", an enabled button uses
         /// verify.png with verify-hover.png on hover, and a disabled button uses verify-grey.png
         /// for both. The choice is made from IsEnabled at the time of the call, so later enable
         /// changes keep the old image until this runs again.
         /// </summary>
-        public void setVerifyFilesButton(string imageOne)
+        public void setVerifyFilesButton(string imageName)
         {
             try
             {
@@ -57,7 +57,7 @@ namespace DrataZa.pages.swg
                 {
                     var brush = new ImageBrush
                     {
-                        ImageSource = new BitmapImage(new Uri($"pack://application:,,,/data/img/swg/{imageOne}.png")),
+                        ImageSource = new BitmapImage(new Uri($"pack://application:,,,/data/img/swg/{imageName}.png")),
                         Stretch = Stretch.UniformToFill,
                         AlignmentX = AlignmentX.Center,
                         AlignmentY = AlignmentY.Center
@@ -68,7 +68,7 @@ namespace DrataZa.pages.swg
                     // add image-swap on hover:
                     var hoverBrush = new ImageBrush
                     {
-                        ImageSource = new BitmapImage(new Uri($"pack://application:,,,/data/img/swg/{imageOne}-hover.png")),
+                        ImageSource = new BitmapImage(new Uri($"pack://application:,,,/data/img/swg/{imageName}-hover.png")),
                         Stretch = Stretch.UniformToFill,
                         AlignmentX = AlignmentX.Center,
                         AlignmentY = AlignmentY.Center
@@ -83,7 +83,7 @@ namespace DrataZa.pages.swg
                     // If the button is disabled, set the background to a greyed-out image
                     var brush = new ImageBrush
                     {
-                        ImageSource = new BitmapImage(new Uri($"pack://application:,,,/data/img/swg/{imageOne}-grey.png")),
+                        ImageSource = new BitmapImage(new Uri($"pack://application:,,,/data/img/swg/{imageName}-grey.png")),
                         Stretch = Stretch.UniformToFill,
                         AlignmentX = AlignmentX.Center,
                         AlignmentY = AlignmentY.Center
@@ -93,7 +93,7 @@ namespace DrataZa.pages.swg
                     // add image-swap on hover:
                     var hoverBrush = new ImageBrush
                     {
-                        ImageSource = new BitmapImage(new Uri($"pack://application:,,,/data/img/swg/{imageOne}-grey.png")),
+                        ImageSource = new BitmapImage(new Uri($"pack://application:,,,/data/img/swg/{imageName}-grey.png")),
                         Stretch = Stretch.UniformToFill,
                         AlignmentX = AlignmentX.Center,
                         AlignmentY = AlignmentY.Center
@@ -116,7 +116,7 @@ namespace DrataZa.pages.swg
         /// This follows the same file naming and enabled/grey rules as setVerifyFilesButton,
         /// applied to ChangeDirectoryButton.
         /// </summary>
-        public void setChangeDirectoryButton(string imageOne)
+        public void setChangeDirectoryButton(string imageName)
         {
             try
             {
@@ -126,7 +126,7 @@ namespace DrataZa.pages.swg
                 {
                     var brush = new ImageBrush
                     {
-                        ImageSource = new BitmapImage(new Uri($"pack://application:,,,/data/img/swg/{imageOne}.png")),
+                        ImageSource = new BitmapImage(new Uri($"pack://application:,,,/data/img/swg/{imageName}.png")),
                         Stretch = Stretch.UniformToFill,
                         AlignmentX = AlignmentX.Center,
                         AlignmentY = AlignmentY.Center
@@ -137,7 +137,7 @@ namespace DrataZa.pages.swg
                     // add image-swap on hover:
                     var hoverBrush = new ImageBrush
                     {
-                        ImageSource = new BitmapImage(new Uri($"pack://application:,,,/data/img/swg/{imageOne}-hover.png")),
+                        ImageSource = new BitmapImage(new Uri($"pack://application:,,,/data/img/swg/{imageName}-hover.png")),
                         Stretch = Stretch.UniformToFill,
                         AlignmentX = AlignmentX.Center,
                         AlignmentY = AlignmentY.Center
@@ -150,7 +150,7 @@ namespace DrataZa.pages.swg
                     // If the button is disabled, set the background to a greyed-out image
                     var brush = new ImageBrush
                     {
-                        ImageSource = new BitmapImage(new Uri($"pack://application:,,,/data/img/swg/{imageOne}-grey.png")),
+                        ImageSource = new BitmapImage(new Uri($"pack://application:,,,/data/img/swg/{imageName}-grey.png")),
                         Stretch = Stretch.UniformToFill,
                         AlignmentX = AlignmentX.Center,
                         AlignmentY = AlignmentY.Center
@@ -160,7 +160,7 @@ namespace DrataZa.pages.swg
                     // add image-swap on hover:
                     var hoverBrush = new ImageBrush
                     {
-                        ImageSource = new BitmapImage(new Uri($"pack://application:,,,/data/img/swg/{imageOne}-grey.png")),
+                        ImageSource = new BitmapImage(new Uri($"pack://application:,,,/data/img/swg/{imageName}-grey.png")),
                         Stretch = Stretch.UniformToFill,
                         AlignmentX = AlignmentX.Center,
                         AlignmentY = AlignmentY.Center

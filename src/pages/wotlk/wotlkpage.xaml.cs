@@ -407,12 +407,12 @@ namespace DrataZa.pages.wotlk
         }
 
         /// <summary>
-        /// imageOne is a base name under data/img/wotlk. Enabled uses "{name}.png" with
+        /// imageName is a base name under data/img/wotlk. Enabled uses "{name}.png" with
         /// "{name}-hover.png" on hover, and disabled uses "{name}-grey.png" for both. For example,
         /// "playbutton" gives playbutton.png, playbutton-hover.png or playbutton-grey.png.
         /// IsEnabled must already be set, since it picks the set.
         /// </summary>
-        public void setPlayButton(string imageOne)
+        public void setPlayButton(string imageName)
         {
             // A missing image resource throws when the BitmapImage is created. It is only logged
             // here, and the previous background stays.
@@ -425,7 +425,7 @@ namespace DrataZa.pages.wotlk
                     // Configure ImageBrush
                     var brush = new ImageBrush
                     {
-                        ImageSource = new System.Windows.Media.Imaging.BitmapImage(new Uri($"pack://application:,,,/data/img/wotlk/{imageOne}.png", UriKind.Absolute)),
+                        ImageSource = new System.Windows.Media.Imaging.BitmapImage(new Uri($"pack://application:,,,/data/img/wotlk/{imageName}.png", UriKind.Absolute)),
                         Stretch = Stretch.UniformToFill,
                         AlignmentX = AlignmentX.Center,
                         AlignmentY = AlignmentY.Center
@@ -436,7 +436,7 @@ namespace DrataZa.pages.wotlk
                     // Configure ImageBrush
                     var hoverBrush = new ImageBrush
                     {
-                        ImageSource = new System.Windows.Media.Imaging.BitmapImage(new Uri($"pack://application:,,,/data/img/wotlk/{imageOne}-hover.png", UriKind.Absolute)),
+                        ImageSource = new System.Windows.Media.Imaging.BitmapImage(new Uri($"pack://application:,,,/data/img/wotlk/{imageName}-hover.png", UriKind.Absolute)),
                         Stretch = Stretch.UniformToFill,
                         AlignmentX = AlignmentX.Center,
                         AlignmentY = AlignmentY.Center
@@ -450,7 +450,7 @@ namespace DrataZa.pages.wotlk
                     // Configure ImageBrush
                     var brush = new ImageBrush
                     {
-                        ImageSource = new System.Windows.Media.Imaging.BitmapImage(new Uri($"pack://application:,,,/data/img/wotlk/{imageOne}-grey.png", UriKind.Absolute)),
+                        ImageSource = new System.Windows.Media.Imaging.BitmapImage(new Uri($"pack://application:,,,/data/img/wotlk/{imageName}-grey.png", UriKind.Absolute)),
                         Stretch = Stretch.UniformToFill,
                         AlignmentX = AlignmentX.Center,
                         AlignmentY = AlignmentY.Center
@@ -461,7 +461,7 @@ namespace DrataZa.pages.wotlk
                     // Configure ImageBrush
                     var hoverBrush = new ImageBrush
                     {
-                        ImageSource = new System.Windows.Media.Imaging.BitmapImage(new Uri($"pack://application:,,,/data/img/wotlk/{imageOne}-grey.png", UriKind.Absolute)),
+                        ImageSource = new System.Windows.Media.Imaging.BitmapImage(new Uri($"pack://application:,,,/data/img/wotlk/{imageName}-grey.png", UriKind.Absolute)),
                         Stretch = Stretch.UniformToFill,
                         AlignmentX = AlignmentX.Center,
                         AlignmentY = AlignmentY.Center
