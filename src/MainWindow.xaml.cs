@@ -229,10 +229,10 @@ namespace DrataZa
             // The window handle, and so the hook, only exist from SourceInitialized onward.
             System.Windows.Interop.HwndSource.FromHwnd(hwnd)?.AddHook(WindowProc);
             // remove maximize box and resize frame from the window style:
-            int ex = GetWindowLong(hwnd, -16);
+            int style = GetWindowLong(hwnd, -16);
             // -16 is GWL_STYLE. 0x00050000 is WS_THICKFRAME 0x00040000 plus WS_MAXIMIZEBOX
             // 0x00010000, so both bits are cleared and the other style bits are kept.
-            ex &= ~0x00050000; SetWindowLong(hwnd, -16, ex);
+            style &= ~0x00050000; SetWindowLong(hwnd, -16, style);
         }
 
         private IntPtr WindowProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
