@@ -1,4 +1,3 @@
-// DataClasses.cs
 using DrataZa.data.config;
 using DrataZa.pages.launcher;
 using DrataZa.pages.swg;
